@@ -50,6 +50,7 @@ namespace cli
             string line;
             string[] words;
             char[] delimiters = new char[] { ' ' };
+            auth_user[2] = "";
             while((line = process.StandardOutput.ReadLine()) != null)
             {
                 if(line.Contains("console"))
@@ -76,9 +77,10 @@ namespace cli
                     }
                 }
                 // Every line that does not break out clears the username, so a name survives only
-                // through the break at line 61; any later line would otherwise wipe it.
+                // through the break above; any later line would otherwise wipe it.
                 auth_user[2] = "";
             }
+            process.Dispose();
             return auth_user;
         } //get_user_dom
         public static void Log_Write (string log)
@@ -107,6 +109,7 @@ namespace cli
             // The process is started without waiting for it to finish, so the returned 0 says
             // nothing about whether the firewall accepted the event.
             process_cli.Start();
+            process_cli.Dispose();
             return 0;
         }
         public static void users()
@@ -145,9 +148,9 @@ namespace cli
             {
                 if (cur_dom == old_dom && cur_user == old_user)
                 {
-                    // Login sets reload to 1 and line 170 raises it to 2, so the refresh fires
-                    // after 28 further unchanged polls, about 280 seconds at the 10 second
-                    // interval, and then repeats on the same cycle.
+                    // Login sets reload to 1 and the increment at the end raises it to 2, so the
+                    // refresh fires after 28 further unchanged polls, about 280 seconds at the 10
+                    // second interval, and then repeats on the same cycle.
                     if (reload == 30)
                     {
                         reload = 1;

@@ -60,6 +60,8 @@ namespace cli
             Assert.Equal(new[] { "local", ".", "alice" }, Program.Get_User_Dom());
             Console_User("");
             Assert.Equal(new[] { "local", ".", "" }, Program.Get_User_Dom());
+            File.Delete("console_user");
+            Assert.Equal(new[] { "local", ".", "" }, Program.Get_User_Dom());
         }
         [Fact]
         public void Sign_in_is_sent_and_kept()
