@@ -24,14 +24,12 @@ namespace cli
         public static string[] Get_User_Dom()
         {
             string[] auth_user = new string[3];
-            string cur_dom;
             try
             {
                 // Throws when the machine is not joined to a domain, which is what selects the
                 // local type with "." as domain.
-                cur_dom = System.DirectoryServices.ActiveDirectory.Domain.GetComputerDomain().ToString();
+                auth_user[1] = System.DirectoryServices.ActiveDirectory.Domain.GetComputerDomain().ToString();
                 auth_user[0] = "ad";
-                auth_user[1] = cur_dom;
             }
             catch
             {
@@ -61,9 +59,9 @@ namespace cli
                     // counts as nobody.
                     if (words.Length == 4)
                     {
-                        if (words[1].ToString() != "")
+                        if (words[1] != "")
                         {
-                            auth_user[2] = words[1].ToString().ToLower();
+                            auth_user[2] = words[1].ToLower();
                             break;
                         }
                         else
@@ -115,12 +113,11 @@ namespace cli
         public static void users()
         {
             bool connected = false;
-            string[] sso_info = new string[3];
-            sso_info = Get_User_Dom();
-            cur_type = sso_info[0].ToString();
-            cur_dom = sso_info[1].ToString();
-            cur_user = sso_info[2].ToString();
-            if(debug) Console.WriteLine("loop() => Domain: " + cur_dom.ToString() + ", Username: " + cur_user.ToString());
+            string[] sso_info = Get_User_Dom();
+            cur_type = sso_info[0];
+            cur_dom = sso_info[1];
+            cur_user = sso_info[2];
+            if(debug) Console.WriteLine("loop() => Domain: " + cur_dom + ", Username: " + cur_user);
             if (cur_user != "")
             {
                 connected = true;
@@ -139,7 +136,6 @@ namespace cli
                     Send_Data_to_FW("--logout");
                     state = 0;
                 }
-                else { }
                 File.WriteAllText(sso_file, "");
                 old_user = "";
                 old_dom = "";
@@ -202,7 +198,7 @@ namespace cli
             if (args.Length == 0 ) { debug = false; }
             else
             {
-                if(args[0].ToString() == "-d") {
+                if(args[0] == "-d") {
                     Console.WriteLine("Debug mode is active.");
                     debug = true;
                 }
