@@ -91,9 +91,9 @@ namespace cli
             log_file.WriteLine(log_stamp + " -- " + log);
             log_file.Close();
         }
-        public static int Send_Data_to_FW(string proc)
+        public static int Send_Data_to_FW(string action)
         {
-            string arguments = "--send users " + proc;
+            string arguments = "--send users " + action;
             if (debug) Console.WriteLine("exec() => " + init_exe + " " + arguments);
             Process process_cli;
             ProcessStartInfo start_proc = new ProcessStartInfo();
